@@ -1,0 +1,4 @@
+namespace BelneVan.Adem.Agents.Updater
+{
+    public sealed record AgentFeatureSet(bool UIRequired);
+}

@@ -1,0 +1,13 @@
+/*
+ * Exemption states; NotApplicable is the default, followed by Pending, Sent, Granted and Denied.
+ */
+namespace BelneVan.Adem.Agents.DataSecurity.Models;
+
+public enum ExemptionStatus
+{
+    NotApplicable,
+    Pending,
+    Sent,
+    Granted,
+    Denied
+}

@@ -1,0 +1,5 @@
+namespace BelneVan.Adem.Agents.SelfServe.Models;
+
+public record OutstandingExemptionsRequest
+{
+}

@@ -1,0 +1,9 @@
+namespace BelneVan.Adem.Agents.SelfServe.Models;
+
+public enum QualityLevelType
+{
+    Undefined,
+    Poor,
+    Suboptimal,
+    Good
+}
