@@ -11,6 +11,7 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net;
+using Microsoft.Extensions.Logging;
 
 namespace BelneVan.Adem.Agents.Core;
 

@@ -14,6 +14,7 @@ using System.Text.Json.Serialization;
 using System.Globalization;
 using BelneVan.Adem.Agents.DataSecurity.Models;
 using System.IO;
+using MoreLinq;
 
 /// <summary>
 /// DefaultOptions and SimpleOptions share camelCase names, camelCase string enums,
@@ -67,7 +68,7 @@ public static class JsonTools
     /// </summary>
     [System.Diagnostics.CodeAnalysis.UnconditionalSuppressMessage("AssemblyLoadTrimming", "IL2026:RequiresUnreferencedCode",
         Justification = "The required TypeInfoResolver is passed in via the DefaultOptions parameter")]
-    public static string Serialise<T>(T record, JsonSerializerOptions? options = null) =>
+    public static string Serialise<T>(this T record, JsonSerializerOptions? options = null) =>
         JsonSerializer.Serialize(record, options ?? DefaultOptions);
 
     [System.Diagnostics.CodeAnalysis.UnconditionalSuppressMessage("AssemblyLoadTrimming", "IL2026:RequiresUnreferencedCode",

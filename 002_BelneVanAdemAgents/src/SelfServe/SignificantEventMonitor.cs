@@ -9,6 +9,7 @@
  */
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
+using BelneVan.Adem.Agents.Configuration;
 
 using BelneVan.Adem.Agents.Core;
 

@@ -574,7 +574,7 @@ public record DataSecurityIncidentNotification
 
                 // A printer flagged readonly is rejected outright, so readonly peripherals here
                 // are never printers.
-                if (peripheralType is PeripheralType.Printer && incident.EndpointDlp.Peripheral.Readonly)
+                if (peripheralType is Models.PeripheralType.Printer && incident.EndpointDlp.Peripheral.Readonly)
                 {
                     throw new Exception("A readonly printer does not make sense");
                 }
@@ -751,9 +751,9 @@ public record DataSecurityIncidentNotification
         // throwing.
         string PeripheralTypeToString(PeripheralType type) => type switch
         {
-            PeripheralType.Printer => "printer",
-            PeripheralType.UsbDevice => "USB device",
-            PeripheralType.NetworkShare => "network share",
+            Models.PeripheralType.Printer => "printer",
+            Models.PeripheralType.UsbDevice => "USB device",
+            Models.PeripheralType.NetworkShare => "network share",
             _ => $"UNKNOWN({type})",
         };
 
@@ -798,7 +798,7 @@ public record DataSecurityIncidentNotification
 
             // Printers always read "printed" whatever the direction; other peripherals follow
             // Direction the same way file transfers do.
-            if (value is PeripheralType.Printer)
+            if (value is Models.PeripheralType.Printer)
             {
                 formattedMessage = formattedMessage.Replace("[Transfer Method]", "printed", StringComparison.OrdinalIgnoreCase);
             }

@@ -1,10 +1,10 @@
 /*
- * Two-valued direction for data security models; Up is the default.
+ * Two-valued direction for data security models; Upload is the default.
  */
 namespace BelneVan.Adem.Agents.DataSecurity.Models;
 
 public enum Direction
 {
-    Up,
-    Down
+    Upload,
+    Download
 }

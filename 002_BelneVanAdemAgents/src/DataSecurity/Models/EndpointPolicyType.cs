@@ -1,10 +1,10 @@
 /*
- * Two endpoint policy kinds; PeripheralControl is the default value.
+ * Two endpoint policy kinds; Peripheral is the default value.
  */
 namespace BelneVan.Adem.Agents.DataSecurity.Models;
 
 public enum EndpointPolicyType
 {
-    PeripheralControl,
+    Peripheral,
     DataInMotion
 }

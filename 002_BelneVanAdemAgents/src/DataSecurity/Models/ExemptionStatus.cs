@@ -1,12 +1,12 @@
 /*
- * Exemption states; NotApplicable is the default, followed by Pending, Sent, Granted and Denied.
+ * Exemption states; NotAllowed is the default, followed by Unsent, Sent, Granted and Denied.
  */
 namespace BelneVan.Adem.Agents.DataSecurity.Models;
 
 public enum ExemptionStatus
 {
-    NotApplicable,
-    Pending,
+    NotAllowed,
+    Unsent,
     Sent,
     Granted,
     Denied

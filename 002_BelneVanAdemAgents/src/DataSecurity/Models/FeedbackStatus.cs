@@ -1,12 +1,12 @@
 /*
- * Feedback states; NotApplicable is the default, followed by Pending, Sent and Acknowledged.
+ * Feedback states; NotAllowed is the default, followed by Unsent, Sent and Acknowledged.
  */
 namespace BelneVan.Adem.Agents.DataSecurity.Models;
 
 public enum FeedbackStatus
 {
-    NotApplicable,
-    Pending,
+    NotAllowed,
+    Unsent,
     Sent,
     Acknowledged
 }

@@ -6,7 +6,7 @@
  * inner exception.
  */
 using BelneVan.Adem.Agents.SelfServe.Analytics;
-using BelneVan.Adem.Agents.SelfServe.Analytics.IncidentBuilder;
+using static BelneVan.Adem.Agents.SelfServe.Analytics.IncidentBuilder;
 using BelneVan.Adem.Agents.SelfServe.Models;
 
 using Microsoft.Extensions.Logging;

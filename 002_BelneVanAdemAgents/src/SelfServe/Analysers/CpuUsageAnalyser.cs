@@ -7,7 +7,7 @@
 using Microsoft.Extensions.Logging;
 
 using BelneVan.Adem.Agents.SelfServe.Analytics;
-using BelneVan.Adem.Agents.SelfServe.Analytics.IncidentBuilder;
+using static BelneVan.Adem.Agents.SelfServe.Analytics.IncidentBuilder;
 using BelneVan.Adem.Agents.SelfServe.Models;
 
 namespace BelneVan.Adem.Agents.SelfServe.Analysers;

@@ -5,7 +5,7 @@
  * incident.
  */
 using Microsoft.Extensions.Logging;
-using BelneVan.Adem.Agents.SelfServe.Analytics.IncidentBuilder;
+using static BelneVan.Adem.Agents.SelfServe.Analytics.IncidentBuilder;
 using BelneVan.Adem.Agents.SelfServe.Models;
 
 namespace BelneVan.Adem.Agents.SelfServe.Analysers;

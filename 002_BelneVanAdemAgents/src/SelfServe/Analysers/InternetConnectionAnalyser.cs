@@ -9,7 +9,6 @@
 using Microsoft.Extensions.Logging;
 using BelneVan.Adem.Agents.Configuration;
 using BelneVan.Adem.Agents.SelfServe.Analytics;
-using BelneVan.Adem.Agents.SelfServe.Clients.GlobalProtect;
 using BelneVan.Adem.Agents.SelfServe.Models;
 
 namespace BelneVan.Adem.Agents.SelfServe.Analysers;

@@ -46,7 +46,7 @@ public sealed class NotificationTimeSet
             .ToDictionaryAsync(
                 lastNotificationTime => lastNotificationTime.NotificationType,
                 lastNotificationTime => lastNotificationTime.LastUpdateTime,
-                stoppingToken);
+                cancellationToken: stoppingToken);
     }
 
     /// <summary>

@@ -56,11 +56,11 @@ public sealed class WifiQualityAnalyser : DataStoreAnalyser
         return measurement with
         {
             WifiQualityMeasurement = new WifiQualityMeasurement(
-                Ssid: sample.Ssid,
-                Level: qualityLevel,
-                Quality: sample.WifiQuality,
-                Threshold: this.configuration.NotificationThreshold,
-                Window: this.configuration.SsidChangeWindow)
+                ssid: sample.Ssid,
+                level: qualityLevel,
+                quality: sample.WifiQuality,
+                threshold: this.configuration.NotificationThreshold,
+                ssidChangeWindow: this.configuration.SsidChangeWindow)
         };
     }
     
