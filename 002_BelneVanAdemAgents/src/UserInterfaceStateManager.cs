@@ -55,9 +55,9 @@ public class UserInterfaceStateManager
         // callback, so a later update can start evaluating while an earlier one is still talking
         // to the agent.
         eventSubscription =
-            eventMonitor.SelfServeEnabled.StartWith(default)
+            eventMonitor.SelfServeEnabled.StartWith(default(bool))
                 .CombineLatest(
-                    eventMonitor.EndUserCoachingEnabled.StartWith(default),
+                    eventMonitor.EndUserCoachingEnabled.StartWith(default(bool)),
                     eventMonitor.VpnConfiguration.StartWith(new SignificantEventMonitor.VpnAgentConfiguration(true, false, false, false)),
                     (selfServeEnabled, endUserCoachingEnabled, vpnConfiguration) => new SignificantEvents(selfServeEnabled, endUserCoachingEnabled, vpnConfiguration))
                 .Select(events => events)
