@@ -57,7 +57,7 @@ public static class DateTimeEx
         return new DateTime(
             dateTime.Year, dateTime.Month, dateTime.Day,
             dateTime.Hour, dateTime.Minute, dateTime.Second,
-            dateTime.Millisecond);
+            dateTime.Millisecond, DateTimeKind.Utc);
     }
 
     /// <summary>

@@ -1,0 +1,219 @@
+/*
+ * The Core tools: JsonTools' portal date converter and pretty printing, LogFilenameRoller,
+ * ShellExecutor, DateTimeRange, DateTimeEx, TimeSeriesObservableCollection and the Rx retry
+ * operators.
+ */
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Reactive.Concurrency;
+using System.Reactive.Linq;
+using BelneVan.Adem.Agents.Collections.ObjectModel;
+using BelneVan.Adem.Agents.Core;
+using BelneVan.Adem.Agents.SelfServe.Models;
+
+namespace BelneVan.Adem.Agents.Tests;
+
+public sealed class CoreToolsTests
+{
+    private static readonly DateTime T0 = new(2025, 3, 1, 12, 0, 0, DateTimeKind.Utc);
+
+    private static AnalyticSample ReadSample(string timestamp)
+    {
+        using var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(
+            $$"""{"timestamp":"{{timestamp}}","cpuLoad":5,"ssid":"home","wifiConnectionState":"connected"}"""));
+        return JsonTools.Deserialise<AnalyticSample>(stream, JsonTools.SimpleOptions).AsTask().Result!;
+    }
+
+    [Fact]
+    public void PortalDateTimeConverter_writes_milliseconds_with_an_offset_and_reads_the_clock_time_as_utc()
+    {
+        var sample = new AnalyticSample(T0.AddTicks(12_345_678), 5, 0, 0, "home", 0, ConnectionStateType.Connected, ConnectionStateType.Unavailable);
+
+        var json = JsonTools.Serialise(sample, JsonTools.SimpleOptions);
+
+        Assert.Contains("\"timestamp\":\"20250301-12:00:01.234", json);
+        Assert.Contains("\"wifiConnectionState\":\"connected\"", json);
+        using var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json));
+        var read = JsonTools.Deserialise<AnalyticSample>(stream, JsonTools.SimpleOptions).AsTask().Result!;
+        Assert.Equal(new AnalyticSample(T0.AddMilliseconds(1234), 5, 0, 0, "home", 0, ConnectionStateType.Connected, ConnectionStateType.Unavailable), read);
+        Assert.Equal(DateTimeKind.Utc, read.Timestamp.Kind);
+
+        foreach (var text in new[] { "20250301-12:00:01.5+60", "20250301-12:00:01.5-300" })
+            Assert.Equal((T0.AddMilliseconds(1500), DateTimeKind.Utc), (ReadSample(text).Timestamp, ReadSample(text).Timestamp.Kind));
+        Assert.Equal(T0, ReadSample("20250301-12:00:00+0").Timestamp);
+        Assert.ThrowsAny<Exception>(() => ReadSample("20250301-12:00:01.5"));
+    }
+
+    [Fact]
+    public void PrettyPrint_indents_json_outside_strings()
+    {
+        var lines = new List<string>();
+        JsonTools.PrettyPrint("""{"a":[1,2],"b":"x,{y}:\"z\\","c":{}}""", lines.Add);
+
+        Assert.Equal(
+        [
+            "{",
+            "    \"a\": [",
+            "        1,",
+            "        2",
+            "    ],",
+            "    \"b\": \"x,{y}:\\\"z\\\\\",",
+            "    \"c\": {",
+            "        ",
+            "    }",
+            "}",
+        ], lines);
+    }
+
+    [Fact]
+    public void DateTimeEx_RoundToMilliseconds_truncates_and_stays_utc()
+    {
+        var rounded = DateTimeEx.RoundToMilliseconds(T0.AddTicks(1_239_999));
+
+        Assert.Equal("20250301-12:00:00.123+000", rounded.ToStringPortalFormat());
+        Assert.Throws<ArgumentException>(() => DateTimeEx.RoundToMilliseconds(DateTime.SpecifyKind(T0, DateTimeKind.Local)));
+    }
+
+    [Fact]
+    public void LogFilenameRoller_shifts_the_numbered_files_and_drops_those_past_the_count()
+    {
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            foreach (var name in new[] { "agent.log", "agent.1.log", "agent.2.log", "agent.4.log", "agent.old.log" })
+                File.WriteAllText(Path.Combine(directory, name), name);
+            var errors = new List<Exception>();
+
+            Assert.Equal(Path.Combine(directory, "agent.log"), LogFilenameRoller.Roll(directory, "agent", 3, errors.Add));
+
+            Assert.Empty(errors);
+            Assert.Equal(
+                ["agent.1.log=agent.log", "agent.2.log=agent.1.log", "agent.4.log=agent.4.log", "agent.old.log=agent.old.log"],
+                Directory.GetFiles(directory).Order().Select(f => $"{Path.GetFileName(f)}={File.ReadAllText(f)}"));
+
+            // Without an unnumbered file nothing moves; each blocked rename goes to the handler and the loop goes on.
+            LogFilenameRoller.Roll(directory, "agent", 3, errors.Add);
+            Assert.Equal(4, Directory.GetFiles(directory).Length);
+            File.WriteAllText(Path.Combine(directory, "agent.log"), "new");
+            Directory.CreateDirectory(Path.Combine(directory, "agent.3.log"));
+            LogFilenameRoller.Roll(directory, "agent", 5, errors.Add);
+            Assert.Equal(3, errors.Count);
+            Assert.Equal("new", File.ReadAllText(Path.Combine(directory, "agent.log")));
+        }
+        finally
+        {
+            Directory.Delete(directory, true);
+        }
+    }
+
+    [Fact]
+    public async Task ShellExecutor_returns_exit_code_and_output_and_wraps_start_failures()
+    {
+        var result = await ShellExecutor.Execute("sh", CancellationToken.None, false, "-c", "echo out; echo err >&2; exit 3");
+
+        Assert.Equal((3, "out\n", "err\n", false), (result.ReturnCode, result.Output, result.ErrorOutput, result.Succeeded));
+        Assert.True((await ShellExecutor.Execute("true", CancellationToken.None, false)).Succeeded);
+
+        var error = await Assert.ThrowsAsync<ShellException>(() => ShellExecutor.Execute("no-such-program-here", CancellationToken.None, true));
+        Assert.Null(error.RunningInfo);
+        Assert.StartsWith("Failed to start command", error.Message);
+    }
+
+    [Fact]
+    public async Task ShellExecutor_cancel_with_kill_reports_the_failed_taskkill_to_the_warning_handler()
+    {
+        var warnings = new List<Exception>();
+        using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+
+        var error = await Assert.ThrowsAsync<ShellException>(() => ShellExecutor.Execute("sleep", cts.Token, true, warnings.Add, "30"));
+        using var sleeping = Process.GetProcessById(error.RunningInfo.ProcessId);
+        sleeping.Kill();
+
+        Assert.IsAssignableFrom<OperationCanceledException>(error.InnerException);
+        Assert.Equal("taskkill", Assert.IsType<ShellException>(Assert.Single(warnings)).StartInfo.FileName);
+    }
+
+    [Fact]
+    public void DateTimeRange_rules()
+    {
+        var range = DateTimeRange.Create(T0, T0.AddHours(1));
+
+        Assert.Throws<ArgumentException>(() => DateTimeRange.Create(T0.AddHours(1), T0));
+        Assert.Equal(range, DateTimeRange.CreateValid(T0.AddHours(1), T0));
+        Assert.Equal((true, false, true), (range.Contains(T0), range.Contains(T0.AddHours(1)), range.ContainsInclusively(T0.AddHours(1))));
+        Assert.Equal((true, false), (DateTimeRange.Create(T0).IsEmpty, DateTimeRange.Create(T0).Contains(T0)));
+        Assert.Equal(DateTimeRange.Create(T0.AddHours(-1), T0.AddHours(2)),
+            range.Union(DateTimeRange.Create(T0.AddHours(1), T0.AddHours(2))).Union(T0.AddHours(-1)));
+        Assert.Equal(TimeSpan.FromHours(1), range.Duration);
+    }
+
+    [Fact]
+    public void TimeSeriesObservableCollection_tracks_its_range_through_changes_and_trim()
+    {
+        var collection = new TimeSeriesObservableCollection<DateTime>(t => t);
+        var changes = 0;
+        ((INotifyPropertyChanged)collection).PropertyChanged += (_, e) => changes += e.PropertyName == "Range" ? 1 : 0;
+
+        foreach (var hours in new[] { 1, 0, 3, 2 })
+            collection.Add(T0.AddHours(hours));
+        Assert.Equal((DateTimeRange.Create(T0, T0.AddHours(3)), 3), (collection.Range, changes));
+
+        collection.Remove(T0.AddHours(2));
+        Assert.Equal((DateTimeRange.Create(T0, T0.AddHours(3)), 3), (collection.Range, changes));
+        collection.Remove(T0);
+        Assert.Equal(DateTimeRange.Create(T0.AddHours(1), T0.AddHours(3)), collection.Range);
+        collection[1] = T0.AddHours(-1);
+        Assert.Equal(DateTimeRange.Create(T0.AddHours(-1), T0.AddHours(1)), collection.Range);
+
+        Assert.Equal(1, TimeSeriesObservableCollection.Trim(collection, DateTimeRange.Create(T0.AddHours(-1), T0.AddHours(1))));
+        Assert.Equal(DateTimeRange.Create(T0.AddHours(-1)), collection.Range);
+        collection.Add(T0);
+        collection.Clear();
+        Assert.Null(collection.Range);
+    }
+
+    private static IObservable<int> FailingTimes(int failures, List<int> subscriptions, Exception? error = null) =>
+        Observable.Defer(() =>
+        {
+            subscriptions.Add(subscriptions.Count);
+            return subscriptions.Count <= failures
+                ? Observable.Throw<int>(error ?? new TimeoutException())
+                : Observable.Return(subscriptions.Count);
+        });
+
+    [Fact]
+    public async Task RetryWithDelay_resubscribes_retryable_errors_up_to_the_count()
+    {
+        var delay = TimeSpan.FromMilliseconds(1);
+        var timeout = TimeSpan.FromSeconds(10);
+
+        var attempts = new List<int>();
+        Assert.Equal(3, await FailingTimes(2, attempts).RetryWithDelay(delay, retryCount: 3).Timeout(timeout));
+
+        attempts.Clear();
+        await Assert.ThrowsAsync<TimeoutException>(async () => await FailingTimes(3, attempts).RetryWithDelay(delay, retryCount: 3).Timeout(timeout));
+        Assert.Equal(3, attempts.Count);
+
+        attempts.Clear();
+        await Assert.ThrowsAsync<InvalidOperationException>(async () => await FailingTimes(1, attempts, new InvalidOperationException())
+            .RetryWithDelay(delay, error => error is TimeoutException).Timeout(timeout));
+        Assert.Single(attempts);
+    }
+
+    [Fact]
+    public void RetryWithExponentialBackoff_waits_the_square_of_the_attempt_in_seconds()
+    {
+        var scheduler = new HistoricalScheduler();
+        var attempts = new List<int>();
+        var values = new List<int>();
+        using var subscription = FailingTimes(2, attempts).RetryWithExponentialBackoff(TimeSpan.FromSeconds(1), scheduler: scheduler).Subscribe(values.Add);
+
+        Assert.Single(attempts);
+        scheduler.AdvanceBy(TimeSpan.FromSeconds(1));
+        Assert.Equal(2, attempts.Count);
+        scheduler.AdvanceBy(TimeSpan.FromSeconds(3.9));
+        Assert.Equal(2, attempts.Count);
+        scheduler.AdvanceBy(TimeSpan.FromSeconds(0.1));
+        Assert.Equal([3], values);
+    }
+}
