@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Logging;
-using BelneVan.Adem.Agents.Core.FileDownloader;
+using static BelneVan.Adem.Agents.Core.FileDownloader;
 using System;
 using System.IO;
 using System.Linq;
@@ -49,7 +49,7 @@ internal static class AgentFeatureSetDownloader
             var uri = new Uri(msiUri, autonomousDemCabFile);
             logger.LogInformation("Downloading versioned feature cab file '{featurePath}' from '{uri}' now.", outputPath, uri);
 
-            await Curl.Download(logger, uri.AbsoluteUri, outputPath, curlPath, env.UpdaterConfig.InstallerDownloadTimeout, stoppingToken);
+            await Curl.Download(logger, uri.AbsoluteUri, outputPath, curlPath, BelneVan.Dem.Protobuf.AgentLogEventType.FDDownloadError, env.UpdaterConfig.InstallerDownloadTimeout, stoppingToken);
 
             logger.LogInformation("Successfully downloaded feature cab file to '{featurePath}'.", outputPath);
 

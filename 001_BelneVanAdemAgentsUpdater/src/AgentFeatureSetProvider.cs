@@ -2,7 +2,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using BelneVan.Adem.Agents.Configuration;
 using BelneVan.Adem.Agents.Core;
-using BelneVan.Adem.Agents.Core.WinApi;
+using static BelneVan.Adem.Agents.Core.WinApi;
 using System;
 using System.Linq;
 using System.Reactive.Linq;

@@ -126,7 +126,7 @@ public sealed class AgentUpdater(
         using var store = new RegistryStore(RegistryHive.LocalMachine);
 
 
-        while (store.GlobalProtect.PrismaAccessEnvironmentValueStatus is PrismaAccessEnvironmentValueStatus.NOT_FOUND)
+        while (store.GlobalProtect.PrismaAccessEnvironmentValueStatus is PrismaAccessEnvironmentValueStatus.NotPresent)
         {
             try
             {
@@ -222,7 +222,7 @@ public sealed class AgentUpdater(
         // Tasks can't be cancelled, only observables are observed to check for cancellation request, therefore a child cancellation token source has to be issued for intermediary tasks created by observables operators.
         // Each intermediary operator is fed an observable that is observed to be canceled using the token source created in second operator onwards.
         // Then, this shouldn't be possible to have more than one unsinished task - all previous should have been canceled.
-        var loopCancellationTokenSource = new CancellationTokenSource();
+        var loopCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
         Observable.Generate(
             0,
             _ => true,

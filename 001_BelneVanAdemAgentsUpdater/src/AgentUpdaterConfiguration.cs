@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using BelneVan.Adem.Agents.Configuration;
 using Serilog;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace BelneVan.Adem.Agents.Updater;
 
@@ -148,7 +149,7 @@ public sealed record AgentUpdaterConfiguration
         RegistryStore registryStore,
         ILogger logger)
     {
-        if (registryStore.GlobalProtect.PrismaAccessEnvironmentValueStatus != PrismaAccessEnvironmentValueStatus.Empty)
+        if (registryStore.GlobalProtect.PrismaAccessEnvironmentValueStatus != PrismaAccessEnvironmentValueStatus.PresentButEmpty)
         {
             FeaturesUrl = GetEnvironmentValueOrDefault(configuration, "FeaturesUrl", registryStore);
             AgentPortalUrl = GetEnvironmentValueOrDefault(configuration, "AgentPortalUrl", registryStore);

@@ -93,7 +93,7 @@ public sealed partial class InstallerLauncher : IInstallerLauncher
             // are checked in a fixed order and any code without its own branch falls through to
             // the generic failure at the end.
             var launchResult = await ShellExecutor.Execute(
-                msiExecToolbar, cancellationToken, shell: false, ReportError, arguments);
+                msiExecToolbar, cancellationToken, killIfCanceled: false, ReportError, arguments);
             
             // MSI Exit Code Interpretation:
             // * 0 = Success
