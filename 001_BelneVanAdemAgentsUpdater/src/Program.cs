@@ -26,7 +26,7 @@ public static class Program
                 .Build();
 
             await using var services = new ServiceCollection()
-                .AddLogging(builder => builder.AddSerilog(dispose: true))
+                .AddLogging(builder => builder.AddSerilog())
                 .AddSingleton<IConfiguration>(configuration)
                 .AddSingleton(ExecutionEnvironment.FromConfiguration(configuration))
                 .AddSingleton<IInstallerLauncher, InstallerLauncher>()
