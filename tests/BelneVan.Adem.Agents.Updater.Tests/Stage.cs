@@ -143,6 +143,12 @@ public sealed class Stage : IAsyncDisposable
         {
             stopping.Cancel();
             await start;
+            // Work that Start began (a features query, a service control) ends on its own: wait until the log is quiet.
+            for (int lines = -1, round = 0; lines != Log.Count && round < 20; round++)
+            {
+                lines = Log.Count;
+                await Task.Delay(300);
+            }
         }
     }
 
@@ -174,6 +180,8 @@ public sealed class TestLog
     private readonly ConcurrentQueue<string> lines = new();
 
     public string Text => string.Join("\n", lines);
+
+    public int Count => lines.Count;
 
     public ILogger<T> For<T>() => new LineLogger<T>(lines);
 
