@@ -41,7 +41,7 @@ namespace BelneVan.Adem.Agents.SelfServe.Analytics
         /// Stop or Start cancels this source to break the current connection or idle wait. Run
         /// swaps in a fresh one after each break, because a cancelled source cannot be reused.
         /// </summary>
-        private CancellationTokenSource ctsBreak;
+        private CancellationTokenSource ctsBreak = new();
         /// <summary>
         /// Starts false, so Run connects straight away. Start and Stop each return early when the
         /// flag already has the value they would set.
@@ -52,6 +52,13 @@ namespace BelneVan.Adem.Agents.SelfServe.Analytics
 
         protected ILogger Logger { get; }
         public string Name { get; }
+
+        protected AnalyticClient(ILogger logger, string name)
+        {
+            Logger = logger;
+            Name = name;
+        }
+
         protected Outbound<IAnalyticProvider> Outbound
         {
             get { return outbound; }
