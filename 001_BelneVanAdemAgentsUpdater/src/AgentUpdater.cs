@@ -388,8 +388,7 @@ public sealed class AgentUpdater(
             var installerPathName = await DownloadInstaller(logger, env, item, false, stoppingToken);
             await ValidateChecksum(logger, item, installerPathName);
             (authenticodeVerifier ?? AuthenticodeVerifier.Verify)(logger, installerPathName);
-            await launcher.Install(currentInstallation, updateInstallation, installerPathName, stoppingToken);
-            return true;
+            return await launcher.Install(currentInstallation, updateInstallation, installerPathName, stoppingToken);
         }
         catch (TaskCanceledException)
         {

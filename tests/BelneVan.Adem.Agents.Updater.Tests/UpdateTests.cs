@@ -81,8 +81,7 @@ public sealed class UpdateTests
         stage.Set(Stage.ConfigArea, "RebootRequiredSince", since ?? DateTime.UtcNow.ToString("O"));
         stage.Publish(("6.4.0", Stage.Msi));
 
-        await stage.Update(verifier: (_, _) => { });
-
+        Assert.Equal(launched, await stage.Update(verifier: (_, _) => { }));
         Assert.Equal(launched, File.Exists(stage.MsiLog));
         Assert.Equal(!launched, stage.Config.PendingRebootForInstall);
         Assert.Equal(!launched, stage.Log.Text.Contains("Installation is pending system reboot"));
