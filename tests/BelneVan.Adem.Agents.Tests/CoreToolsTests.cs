@@ -120,17 +120,23 @@ public sealed class CoreToolsTests
     }
 
     [Fact]
-    public async Task ShellExecutor_cancel_with_kill_reports_the_failed_taskkill_to_the_warning_handler()
+    public async Task ShellExecutor_cancel_with_kill_ends_the_process_and_its_children_with_taskkill()
     {
+        var bin = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Join(bin.FullName, "Security.sln")))
+            bin = bin.Parent!;
+        Environment.SetEnvironmentVariable("PATH", Path.Join(bin.FullName, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        var childFile = Path.GetTempFileName();
         var warnings = new List<Exception>();
-        using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+        using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(700));
 
-        var error = await Assert.ThrowsAsync<ShellException>(() => ShellExecutor.Execute("sleep", cts.Token, true, warnings.Add, "30"));
-        using var sleeping = Process.GetProcessById(error.RunningInfo.ProcessId);
-        sleeping.Kill();
+        var error = await Assert.ThrowsAsync<ShellException>(() => ShellExecutor.Execute("sh", cts.Token, true, warnings.Add, "-c", $"sleep 30 & echo $! > {childFile}; wait"));
 
+        static bool Running(string pid) => File.Exists($"/proc/{pid}/stat") && !File.ReadAllText($"/proc/{pid}/stat").Split(") ")[^1].StartsWith('Z');
         Assert.IsAssignableFrom<OperationCanceledException>(error.InnerException);
-        Assert.Equal("taskkill", Assert.IsType<ShellException>(Assert.Single(warnings)).StartInfo.FileName);
+        Assert.Empty(warnings);
+        Assert.False(Running(error.RunningInfo.ProcessId.ToString()));
+        Assert.False(Running(File.ReadAllText(childFile).Trim()));
     }
 
     [Fact]
