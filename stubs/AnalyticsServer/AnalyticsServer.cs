@@ -3,9 +3,10 @@
  * AnalyticClient connects to. It serves IAnalyticProvider from a DataStore SQLite file and from
  * data-security incident notifications kept as protobuf JSON files (*.json) in a folder, one
  * client at a time, with the library's own pipe messages (NamedPipeTools.Outbound). While a client
- * is connected it polls both: measurements and notifications stored after the client connected
- * go to ForwardMeasurement and RaiseNotification, and new incident files to
- * RaiseDataSecurityNotification. Setting an incident's disposition forwards the changed incident,
+ * is connected it polls both: measurements and notifications stamped later than the last one
+ * forwarded (at first, later than the connection) go to ForwardMeasurement and RaiseNotification,
+ * and new incident files to RaiseDataSecurityNotification; a file that does not parse is tried
+ * again on each poll. Setting an incident's disposition forwards the changed incident,
  * or removes it when Satisfied; dispositions live only in this process.
  */
 using System.Collections.Concurrent;
@@ -187,7 +188,7 @@ public sealed class AnalyticsServer(ILogger logger, string dataStorePath, string
         var added = new List<DataSecurityIncidentNotification>();
         foreach (var file in Directory.GetFiles(incidentFolder, "*.json").Order())
         {
-            if (incidents.ContainsKey(file) || rejectedFiles.Contains(file))
+            if (incidents.ContainsKey(file))
                 continue;
             try
             {
@@ -198,8 +199,9 @@ public sealed class AnalyticsServer(ILogger logger, string dataStorePath, string
             }
             catch (Exception e)
             {
-                rejectedFiles.Add(file);
-                logger.LogError(e, "{name} caught error while reading incident file '{file}' - ignored.", Name, file);
+                // a file caught half-written is read again on the next poll; the error is logged once
+                if (rejectedFiles.Add(file))
+                    logger.LogError(e, "{name} caught error while reading incident file '{file}' - tries again on the next poll.", Name, file);
             }
         }
         return added.ToArray();

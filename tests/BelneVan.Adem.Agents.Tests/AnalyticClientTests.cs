@@ -55,6 +55,8 @@ public sealed class AnalyticClientTests
         await using var pipe = new AnalyticPipe();
         var earlier = pipe.Now.AddMinutes(-1);
         await pipe.AddMeasurement(earlier);
+        Directory.CreateDirectory(pipe.IncidentFolder);
+        File.WriteAllText(Path.Combine(pipe.IncidentFolder, "inc-2.json"), "{\"subTenantId\": \"sub-1\", \"incident\": {");
         pipe.StartServer();
         pipe.StartClient();
         var client = pipe.Client;
@@ -67,7 +69,7 @@ public sealed class AnalyticClientTests
         var later = pipe.Now.AddSeconds(5);
         await pipe.AddMeasurement(later);
         await pipe.AddNotification("n-2", later);
-        pipe.AddIncident("inc-2");
+        pipe.AddIncident("inc-2"); // completes the file the server found half-written
         Assert.Equal(later, client.Next<AnalyticMeasurementSnapshot>("measurement").Timestamp);
         Assert.Equal("n-2", client.Next<AnalyticNotification>("notification").Uuid);
         Assert.Equal("inc-2", client.Next<DataSecurityIncidentNotification>("raise").IncidentId);
@@ -161,7 +163,7 @@ public sealed class AnalyticClientTests
 
         private string StorePath => Path.Combine(folder.FullName, "store.sqlite");
 
-        private string IncidentFolder => Path.Combine(folder.FullName, "incidents");
+        public string IncidentFolder => Path.Combine(folder.FullName, "incidents");
 
         public void StartServer()
         {
