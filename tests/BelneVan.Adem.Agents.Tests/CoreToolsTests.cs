@@ -4,7 +4,6 @@
  * operators.
  */
 using System.ComponentModel;
-using System.Diagnostics;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using BelneVan.Adem.Agents.Collections.ObjectModel;
