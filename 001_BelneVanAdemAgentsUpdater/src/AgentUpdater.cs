@@ -233,7 +233,7 @@ public sealed class AgentUpdater(
             async _ => await QueryFeatures(), loopCancellationTokenSource.Token);
 
         AgentEnabledFeatures.ObservePrismaAccessEnvironmentForChange(Env, Logger, loopCancellationTokenSource.Token).Subscribe(
-            async _ => await SetAgentEndpointsFromEnvironmentAndClearRegistration());
+            async _ => await SetAgentEndpointsFromEnvironmentAndClearRegistration(), loopCancellationTokenSource.Token);
 
 
         var versionLoopCancellationTokenSource = new CancellationTokenSource();

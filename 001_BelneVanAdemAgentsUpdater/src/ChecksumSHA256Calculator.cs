@@ -7,10 +7,9 @@ namespace BelneVan.Adem.Agents.Updater;
 /// </summary>
 public static class ChecksumSHA256Calculator
 {
-    private static readonly SHA256 sha = SHA256.Create();
-
     internal static async Task<string> Calculate(Stream stream)
     {
+        using var sha = SHA256.Create();
         var hashBytes = await sha.ComputeHashAsync(stream);
         return BitConverter.ToString(hashBytes).ToLowerInvariant().Replace("-", string.Empty);
     }

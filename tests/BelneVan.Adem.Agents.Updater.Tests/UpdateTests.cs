@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+
 namespace BelneVan.Adem.Agents.Updater.Tests;
 
 /// <summary>
@@ -39,6 +41,33 @@ public sealed class UpdateTests
         Assert.False(File.Exists(Path.Join(stage.DownloadPath, Installer)));
         Assert.False(verified);
         Assert.False(File.Exists(stage.MsiLog));
+    }
+
+    [Fact]
+    public async Task Checksums_CalculatedAtOnce_EachMatchTheirContent()
+    {
+        byte[] first = [.. Enumerable.Range(0, 10_000).Select(i => (byte)i)], second = [.. Stage.Msi];
+        var hold = new TaskCompletionSource();
+
+        var firstChecksum = ChecksumSHA256Calculator.Calculate(new HeldStream(first, hold.Task)); // held after its first block
+        var secondChecksum = await ChecksumSHA256Calculator.Calculate(new MemoryStream(second));
+        hold.SetResult();
+
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(second)), secondChecksum);
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(first)), await firstChecksum);
+    }
+
+    /// <summary>
+    /// Reads its first block at once and the rest only once the hold is released.
+    /// </summary>
+    private sealed class HeldStream(byte[] content, Task hold) : MemoryStream(content)
+    {
+        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+        {
+            if (Position > 0)
+                await hold;
+            return await base.ReadAsync(buffer, cancellationToken);
+        }
     }
 
     [Theory]
