@@ -79,7 +79,7 @@ public sealed class CoreToolsTests
         var directory = Directory.CreateTempSubdirectory().FullName;
         try
         {
-            foreach (var name in new[] { "agent.log", "agent.1.log", "agent.2.log", "agent.4.log", "agent.old.log" })
+            foreach (var name in new[] { "agent.log", "agent.1.log", "agent.2.log", "agent.4.log", "agent.old.log", "agentx.log", "agentx.1.log" })
                 File.WriteAllText(Path.Combine(directory, name), name);
             var errors = new List<Exception>();
 
@@ -87,12 +87,12 @@ public sealed class CoreToolsTests
 
             Assert.Empty(errors);
             Assert.Equal(
-                ["agent.1.log=agent.log", "agent.2.log=agent.1.log", "agent.4.log=agent.4.log", "agent.old.log=agent.old.log"],
+                ["agent.1.log=agent.log", "agent.2.log=agent.1.log", "agent.4.log=agent.4.log", "agent.old.log=agent.old.log", "agentx.1.log=agentx.1.log", "agentx.log=agentx.log"],
                 Directory.GetFiles(directory).Order().Select(f => $"{Path.GetFileName(f)}={File.ReadAllText(f)}"));
 
             // Without an unnumbered file nothing moves; each blocked rename goes to the handler and the loop goes on.
             LogFilenameRoller.Roll(directory, "agent", 3, errors.Add);
-            Assert.Equal(4, Directory.GetFiles(directory).Length);
+            Assert.Equal(6, Directory.GetFiles(directory).Length);
             File.WriteAllText(Path.Combine(directory, "agent.log"), "new");
             Directory.CreateDirectory(Path.Combine(directory, "agent.3.log"));
             LogFilenameRoller.Roll(directory, "agent", 5, errors.Add);
@@ -187,7 +187,7 @@ public sealed class CoreToolsTests
         });
 
     [Fact]
-    public async Task RetryWithDelay_resubscribes_retryable_errors_up_to_the_count()
+    public async Task RetryWithDelay_resubscribes_retryable_errors_up_to_the_count_and_passes_null_items()
     {
         var delay = TimeSpan.FromMilliseconds(1);
         var timeout = TimeSpan.FromSeconds(10);
@@ -203,22 +203,24 @@ public sealed class CoreToolsTests
         await Assert.ThrowsAsync<InvalidOperationException>(async () => await FailingTimes(1, attempts, new InvalidOperationException())
             .RetryWithDelay(delay, error => error is TimeoutException).Timeout(timeout));
         Assert.Single(attempts);
+
+        Assert.Null(await Observable.Return<string?>(null).RetryWithDelay(delay).Timeout(timeout));
     }
 
     [Fact]
-    public void RetryWithExponentialBackoff_waits_the_square_of_the_attempt_in_seconds()
+    public void RetryWithExponentialBackoff_waits_the_delay_times_the_square_of_the_attempt()
     {
         var scheduler = new HistoricalScheduler();
         var attempts = new List<int>();
         var values = new List<int>();
-        using var subscription = FailingTimes(2, attempts).RetryWithExponentialBackoff(TimeSpan.FromSeconds(1), scheduler: scheduler).Subscribe(values.Add);
+        using var subscription = FailingTimes(2, attempts).RetryWithExponentialBackoff(TimeSpan.FromMilliseconds(100), scheduler: scheduler).Subscribe(values.Add);
 
         Assert.Single(attempts);
-        scheduler.AdvanceBy(TimeSpan.FromSeconds(1));
+        scheduler.AdvanceBy(TimeSpan.FromMilliseconds(100));
         Assert.Equal(2, attempts.Count);
-        scheduler.AdvanceBy(TimeSpan.FromSeconds(3.9));
+        scheduler.AdvanceBy(TimeSpan.FromMilliseconds(399));
         Assert.Equal(2, attempts.Count);
-        scheduler.AdvanceBy(TimeSpan.FromSeconds(0.1));
+        scheduler.AdvanceBy(TimeSpan.FromMilliseconds(1));
         Assert.Equal([3], values);
     }
 }

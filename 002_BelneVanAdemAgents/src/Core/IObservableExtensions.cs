@@ -115,10 +115,10 @@ public static class IObservableExtensions
         Func<Exception, bool>? retryOnError = null,
         System.Reactive.Concurrency.IScheduler? scheduler = null)
     {
-        // The wait is the attempt number squared, in seconds: 1 s before the first retry, 4 s
-        // before the second and 9 s before the third. This method takes retryCount before
-        // retryOnError, the reverse of RetryWithDelay.
-        TimeSpan ExponentialBackoff(int incresingAttempt) => TimeSpan.FromSeconds(Math.Pow(incresingAttempt, 2));
+        // The wait is the delay times the attempt number squared: with 1 s, 1 s before the first
+        // retry, 4 s before the second and 9 s before the third. This method takes retryCount
+        // before retryOnError, the reverse of RetryWithDelay.
+        TimeSpan ExponentialBackoff(int incresingAttempt) => delay * Math.Pow(incresingAttempt, 2);
         return source.RetryWithBackoffStrategy(ExponentialBackoff, retryOnError, retryCount, scheduler);
     }
 
@@ -139,10 +139,10 @@ public static class IObservableExtensions
         private readonly T? value;
         public readonly Exception? Error;
         /// <summary>
-        /// Throws when the stored value is null, which is always so for a Failure, so Value is only
-        /// read after Error has been checked.
+        /// Throws for a Failure, so Value is only read after Error has been checked; a Success may
+        /// hold null.
         /// </summary>
-        public T Value => this.value ?? throw new Exception("There is no value.");
+        public T Value => Error is null ? this.value! : throw new Exception("There is no value.");
         private RetryItem(T? value, Exception? error)
         {
             this.value = value;

@@ -54,6 +54,7 @@ public static class LogFilenameRoller
             .EnumerateFiles(directory, $"{commonPrefix}*{LogFileExtension}", SearchOption.TopDirectoryOnly)
             .Select(f => ToEntry(f))
             .NotNull()
+            .Where(entry => entry.FileNameNoExt == commonPrefix)
             .DistinctBy(entry => (entry.FileNameNoExt, entry.FileIndex))
             .OrderBy(entry => entry.FileIndex);
 
