@@ -151,7 +151,7 @@ public sealed class AnalyserTests : IDisposable
         set.UpdateLastNotificationTime(new AnalyticNotification("u", Now.AddMinutes(-40), AnalyticNotificationType.CpuAndMemoryUsage, "s", "m",
             AnalyticNotificationCategoryType.Device, null, null, AnalyticNotificationDisposition.Enabled));
         Assert.False(set.CanRaiseNotification(interval, AnalyticNotificationType.MemoryUsage, Now, reports.Add, AnalyticNotificationType.CpuAndMemoryUsage));
-        Assert.Throws<ArgumentException>(() => set.CanRaiseNotification(interval, AnalyticNotificationType.CpuUsage,
+        Assert.Throws<Core.DateTimeArgumentException>(() => set.CanRaiseNotification(interval, AnalyticNotificationType.CpuUsage,
             DateTime.SpecifyKind(Now, DateTimeKind.Local), reports.Add, AnalyticNotificationType.CpuUsage));
     }
 }

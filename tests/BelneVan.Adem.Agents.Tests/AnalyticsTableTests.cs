@@ -62,8 +62,8 @@ public sealed class AnalyticsTableTests : IDisposable
         Assert.Equal([Snapshot(-10)], await table.ReadAll(default));
         Assert.Equal([Snapshot(-50), Snapshot(-30)], trimmed);
 
-        await Assert.ThrowsAsync<ArgumentException>(() => table.Add(Snapshot(0) with { Timestamp = DateTime.SpecifyKind(T0, DateTimeKind.Unspecified) }, default));
-        await Assert.ThrowsAsync<ArgumentException>(() => table.Read(DateTimeRange.Create(DateTime.MinValue, T0), default).ToArrayAsync().AsTask());
+        await Assert.ThrowsAsync<DateTimeArgumentException>(() => table.Add(Snapshot(0) with { Timestamp = DateTime.SpecifyKind(T0, DateTimeKind.Unspecified) }, default));
+        await Assert.ThrowsAsync<DateTimeArgumentException>(() => table.Read(DateTimeRange.Create(DateTime.MinValue, T0), default).ToArrayAsync().AsTask());
     }
 
     [Fact]
@@ -106,6 +106,6 @@ public sealed class AnalyticsTableTests : IDisposable
         Assert.Equal(
             [(AnalyticNotificationType.CpuUsage, T0.AddMinutes(-9)), (AnalyticNotificationType.WifiQuality, T0)],
             (await table.Read(default).ToArrayAsync()).Select(t => (t.NotificationType, t.LastUpdateTime)).Order());
-        await Assert.ThrowsAsync<ArgumentException>(() => table.Update(AnalyticNotificationType.CpuUsage, DateTime.SpecifyKind(T0, DateTimeKind.Local), default));
+        await Assert.ThrowsAsync<DateTimeArgumentException>(() => table.Update(AnalyticNotificationType.CpuUsage, DateTime.SpecifyKind(T0, DateTimeKind.Local), default));
     }
 }

@@ -70,7 +70,7 @@ public sealed class CoreToolsTests
         var rounded = DateTimeEx.RoundToMilliseconds(T0.AddTicks(1_239_999));
 
         Assert.Equal("20250301-12:00:00.123+000", rounded.ToStringPortalFormat());
-        Assert.Throws<ArgumentException>(() => DateTimeEx.RoundToMilliseconds(DateTime.SpecifyKind(T0, DateTimeKind.Local)));
+        Assert.Throws<DateTimeArgumentException>(() => DateTimeEx.RoundToMilliseconds(DateTime.SpecifyKind(T0, DateTimeKind.Local)));
     }
 
     [Fact]

@@ -17,7 +17,7 @@ public class DateTimeArgumentException : ArgumentException
         // Only DateTimeKind.Utc passes.
         if (dateTime.Kind != DateTimeKind.Utc)
         {
-            throw new ArgumentException("The " + name + ".Kind is not DateTimeKind.Utc", name);
+            throw new DateTimeArgumentException("The " + name + ".Kind is not DateTimeKind.Utc", name);
         }
     }
 }

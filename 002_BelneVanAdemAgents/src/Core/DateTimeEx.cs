@@ -79,7 +79,7 @@ public static class DateTimeEx
 
     public static DateTime ParseAsUtc(string dateTimeString)
     {
-        // SpecifyKind only relabels the parsed value as Utc and never shifts its clock time.
-        return DateTime.SpecifyKind(DateTime.Parse(dateTimeString), DateTimeKind.Utc);
+        // A zone or offset in the text is applied to give UTC; a time without one is read as UTC.
+        return DateTime.SpecifyKind(DateTime.Parse(dateTimeString, null, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal), DateTimeKind.Utc);
     }
 }
