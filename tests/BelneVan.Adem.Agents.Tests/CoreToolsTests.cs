@@ -116,6 +116,13 @@ public sealed class CoreToolsTests
         var error = await Assert.ThrowsAsync<ShellException>(() => ShellExecutor.Execute("no-such-program-here", CancellationToken.None, true));
         Assert.Null(error.RunningInfo);
         Assert.StartsWith("Failed to start command", error.Message);
+
+        var done = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Assert.True(ShellExecutor.StartAndForget("sh", "-c", "sleep 0.2; echo started && echo done > \"$1\"", "sh", done).Succeeded);
+        for (var wait = 0; wait < 50 && !File.Exists(done); wait++)
+            await Task.Delay(100);
+        Assert.True(File.Exists(done), "a program started and forgotten could not write its output");
+        File.Delete(done);
     }
 
     [Fact]

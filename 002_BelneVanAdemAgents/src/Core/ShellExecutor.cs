@@ -1,5 +1,5 @@
 /*
- * Runs external programs with redirected output and no window, either detached or to completion.
+ * Runs external programs with no window, either detached or to completion with redirected output.
  * StartAndForget launches the program and returns at once with a fixed result. Execute reads
  * standard output and error while awaiting exit, then packs the exit code and text into a Result.
  * When a run fails and killing is requested, Execute ends the process tree by running taskkill
@@ -29,8 +29,9 @@ public static class ShellExecutor
         info = new ProcessStartInfo
         {
             FileName               = command,
-            RedirectStandardOutput = true,
-            RedirectStandardError  = true,
+            // Not redirected: nothing reads the program's output once this returns.
+            RedirectStandardOutput = false,
+            RedirectStandardError  = false,
             UseShellExecute        = false,
             CreateNoWindow         = true
         };
