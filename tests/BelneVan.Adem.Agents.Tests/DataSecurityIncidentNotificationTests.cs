@@ -119,6 +119,19 @@ public sealed class DataSecurityIncidentNotificationTests
         Assert.Equal(sent, sent.ApplyingUserResponse(new UserResponse { IncidentId = "inc-1" }));
     }
 
+    [Fact]
+    public void Notifications_that_differ_are_unequal_even_when_their_hash_codes_collide()
+    {
+        var n = DataSecurityIncidentNotification.FromProtobufJson(Json(Inline));
+        var seen = new Dictionary<int, string>(); // by hash code, the first incident id that gave it
+        var id = 0;
+        while (seen.TryAdd((n with { IncidentId = $"{++id}" }).GetHashCode(), $"{id}"))
+            ;
+        var twin = seen[(n with { IncidentId = $"{id}" }).GetHashCode()];
+
+        Assert.NotEqual(n with { IncidentId = twin }, n with { IncidentId = $"{id}" });
+    }
+
     [Theory]
     [InlineData("other id")]
     [InlineData("exemptions not allowed")]

@@ -177,14 +177,18 @@ public record DataSecurityIncidentNotification
     }
 
     /// <summary>
-    /// Decides equality by comparing the two hash codes. A null other makes the right side a null
-    /// int?, so the result is false.
+    /// Compares every stored field, the snippets element by element. A null other gives false.
     /// </summary>
-    public virtual bool Equals(DataSecurityIncidentNotification? other) => GetHashCode() == other?.GetHashCode();
+    public virtual bool Equals(DataSecurityIncidentNotification? other) =>
+        other is not null &&
+        (SubTenantId, Uuid, TsgId, Product, Title, Disposition, IncidentId, Timestamp, UserId, ApplicationName, Filename, Direction, Action) ==
+        (other.SubTenantId, other.Uuid, other.TsgId, other.Product, other.Title, other.Disposition, other.IncidentId, other.Timestamp, other.UserId, other.ApplicationName, other.Filename, other.Direction, other.Action) &&
+        Snippets.SequenceEqual(other.Snippets) &&
+        (SupportUrl, Template, PolicyName, PeripheralName, PeripheralType, PolicyType, ExemptionRequests, FeedbackOnBlock, FeedbackOnAlert, Feedback, FeedbackStatus, ExemptionStatus, ExemptionExpiry) ==
+        (other.SupportUrl, other.Template, other.PolicyName, other.PeripheralName, other.PeripheralType, other.PolicyType, other.ExemptionRequests, other.FeedbackOnBlock, other.FeedbackOnAlert, other.Feedback, other.FeedbackStatus, other.ExemptionStatus, other.ExemptionExpiry);
 
     /// <summary>
-    /// Adds every stored property, so any change, including the per-instance Uuid, changes the
-    /// result that Equals relies on.
+    /// Adds every stored property that Equals compares, including the per-instance Uuid.
     /// </summary>
     public override int GetHashCode()
     {
