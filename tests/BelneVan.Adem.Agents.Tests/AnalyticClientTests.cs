@@ -96,6 +96,19 @@ public sealed class AnalyticClientTests
     }
 
     [Fact]
+    public async Task AStopWhileConnectingHoldsOnceTheServerAppears()
+    {
+        await using var pipe = new AnalyticPipe();
+        pipe.StartClient();
+        await Task.Delay(500); // no server yet: the client waits to connect
+        pipe.Client.Stop();
+        pipe.StartServer();
+        await Task.Delay(1500);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => pipe.Client.LoadNotifications(pipe.Now, pipe.Now, None));
+    }
+
+    [Fact]
     public async Task RetriesAServerThatWentAway()
     {
         await using var pipe = new AnalyticPipe();

@@ -117,8 +117,8 @@ namespace BelneVan.Adem.Agents.SelfServe.Analytics
             }
             stopped = true;
 
-            // Without a connection there is nothing to break, and Run sees the flag on its next
-            // pass.
+            // Without a connection there is nothing to break: Run sees the flag on its next pass,
+            // or breaks the connection it was making.
             if (Outbound is null)
             {
                 return;
@@ -196,6 +196,9 @@ namespace BelneVan.Adem.Agents.SelfServe.Analytics
                     {
                         Outbound = outbound;
                         retryCounter.Reset();
+                        // A Stop that came while connecting found no connection to break.
+                        if (stopped)
+                            ctsBreak.Cancel();
 
                         await outbound.Run(ctToken);
                     }
