@@ -85,7 +85,7 @@ public class SystemBios
             if (error != string.Empty)
             {
                 Logger.LogError("DEMBios failed with output: {error}.", error);
-                return error;
+                return string.Empty;
             }
 
             var output = process.StandardOutput.ReadToEnd();

@@ -51,17 +51,17 @@ public class UserInterfaceStateManager
         Active = active;
 
         // StartWith seeds each stream so CombineLatest emits as soon as any one source produces a
-        // value, with missing flags counting as false. Subscribe does not await the async
-        // callback, so a later update can start evaluating while an earlier one is still talking
-        // to the agent.
+        // value, with missing flags counting as false. Concat runs one evaluation at a time, in
+        // the order of the updates, so the last one to finish is the latest.
         eventSubscription =
             eventMonitor.SelfServeEnabled.StartWith(default(bool))
                 .CombineLatest(
                     eventMonitor.EndUserCoachingEnabled.StartWith(default(bool)),
                     eventMonitor.VpnConfiguration.StartWith(new SignificantEventMonitor.VpnAgentConfiguration(true, false, false, false)),
                     (selfServeEnabled, endUserCoachingEnabled, vpnConfiguration) => new SignificantEvents(selfServeEnabled, endUserCoachingEnabled, vpnConfiguration))
-                .Select(events => events)
-                .Subscribe(async events => await FeatureSetChanged(events));
+                .Select(events => Observable.FromAsync(() => FeatureSetChanged(events)))
+                .Concat()
+                .Subscribe();
     }
 
     private async Task FeatureSetChanged(SignificantEvents events)
