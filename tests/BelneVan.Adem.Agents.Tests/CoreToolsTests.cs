@@ -1,14 +1,18 @@
 /*
  * The Core tools: JsonTools' portal date converter and pretty printing, LogFilenameRoller,
- * ShellExecutor, DateTimeRange, DateTimeEx, TimeSeriesObservableCollection and the Rx retry
- * operators.
+ * ShellExecutor, the HTTP download through a proxy, DateTimeRange, DateTimeEx,
+ * TimeSeriesObservableCollection and the Rx retry operators.
  */
+using System.Collections.Concurrent;
 using System.ComponentModel;
+using System.Net;
+using System.Net.Sockets;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using BelneVan.Adem.Agents.Collections.ObjectModel;
 using BelneVan.Adem.Agents.Core;
 using BelneVan.Adem.Agents.SelfServe.Models;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace BelneVan.Adem.Agents.Tests;
 
@@ -123,6 +127,48 @@ public sealed class CoreToolsTests
             await Task.Delay(100);
         Assert.True(File.Exists(done), "a program started and forgotten could not write its output");
         File.Delete(done);
+    }
+
+    [Fact]
+    public async Task Http_Download_goes_through_the_proxy_that_EProxy_names_with_its_credentials()
+    {
+        using var proxy = new TcpListener(IPAddress.Loopback, 0);
+        proxy.Start();
+        var requests = new ConcurrentQueue<string>();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var connection = await proxy.AcceptTcpClientAsync();
+                var stream = connection.GetStream();
+                var reader = new StreamReader(stream);
+                while (await reader.ReadLineAsync() is { Length: > 0 } request)
+                {
+                    var headers = new List<string>();
+                    for (var header = await reader.ReadLineAsync(); !string.IsNullOrEmpty(header); header = await reader.ReadLineAsync())
+                        headers.Add(header);
+                    requests.Enqueue(request);
+                    await stream.WriteAsync(System.Text.Encoding.ASCII.GetBytes(headers.Contains("Proxy-Authorization: Basic dXNlcjpzZWNyZXQ=") // user:secret
+                        ? "HTTP/1.1 200 OK\r\nContent-Length: 7\r\n\r\ncontent"
+                        : "HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"proxy\"\r\nContent-Length: 0\r\n\r\n"));
+                }
+            }
+        });
+        Environment.SetEnvironmentVariable("BELNEVAN_PROXY", $"user:secret@localhost:{((IPEndPoint)proxy.LocalEndpoint).Port}");
+        var output = Path.GetTempFileName();
+        try
+        {
+            await FileDownloader.Http.Download(NullLogger.Instance, "http://updates.invalid/agent.msi", output,
+                Dem.Protobuf.AgentLogEventType.FDDownloadError, TimeSpan.FromSeconds(10), CancellationToken.None);
+
+            Assert.Equal("content", File.ReadAllText(output));
+            Assert.Contains("GET http://updates.invalid/agent.msi HTTP/1.1", requests);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("BELNEVAN_PROXY", null);
+            File.Delete(output);
+        }
     }
 
     [Fact]

@@ -71,7 +71,7 @@ public static class FileDownloader
 
             var proxy = lines[0];
             // The check ignores case, so "direct" or "Direct" also means no proxy.
-            if (proxy.ToUpper() == "DIRECT")
+            if (proxy.ToUpperInvariant() == "DIRECT")
             {
                 logger.LogInformation("Bypassing proxy for {url}, {eproxy} returned {proxy}.", sourceUrl, eproxyPath, proxy);
                 return null;
@@ -383,7 +383,7 @@ public static class FileDownloader
                 AgentLogUtil.LogError(logger, eventType, $"HTTP error downloading from '{sourceUrl}': {e.Message}");
                 throw;
             }
-            catch (TaskCanceledException e) when (!cancellationToken.IsCancellationRequested)
+            catch (OperationCanceledException e) when (!cancellationToken.IsCancellationRequested)
             {
                 // Timeout from timeoutSource
                 DeletePartialFile(logger, outputPathName);
@@ -392,7 +392,7 @@ public static class FileDownloader
                 AgentLogUtil.LogError(logger, eventType, $"Timeout downloading from '{sourceUrl}' after {timeout}");
                 throw new TimeoutException($"Timeout downloading from '{sourceUrl}' after {timeout}", e);
             }
-            catch (TaskCanceledException e)
+            catch (OperationCanceledException e)
             {
                 // External cancellation
                 DeletePartialFile(logger, outputPathName);
@@ -451,8 +451,13 @@ public static class FileDownloader
             if (proxy != null)
             {
                 // A proxy is set only when one was resolved; with null, the handler keeps its
-                // default proxy settings.
-                handler.Proxy = new WebProxy(proxy);
+                // default proxy settings. WebProxy does not use the user:pass@ part of the
+                // address, so it is handed on as the proxy's credentials.
+                var webProxy = new WebProxy(proxy);
+                var userInfo = webProxy.Address!.UserInfo.Split(':', 2);
+                if (userInfo[0].Length > 0)
+                    webProxy.Credentials = new NetworkCredential(Uri.UnescapeDataString(userInfo[0]), Uri.UnescapeDataString(userInfo.ElementAtOrDefault(1) ?? ""));
+                handler.Proxy = webProxy;
                 handler.UseProxy = true;
             }
 
