@@ -77,7 +77,7 @@ namespace BelneVan.Adem.Agents.Core
             {
                 // OpenSubKey returns null for an absent key; the null-conditional passes that on
                 // as a null string, which maps to the default level.
-                var levelReg = Microsoft.Win32.Registry.LocalMachine.OpenSubKey($@"{RegistryStore.StaticRootKeyPath}\DEM\Config");
+                using var levelReg = Microsoft.Win32.Registry.LocalMachine.OpenSubKey($@"{RegistryStore.StaticRootKeyPath}\DEM\Config");
                 var levelString = levelReg?.GetNullableString("MinimumLogLevel");
                 return FromSpdLogLevel(levelString);
             }

@@ -124,7 +124,7 @@ public abstract class TimeSeriesTable<T>(
         // A null result from deserialisation is turned into an exception, so callers never receive
         // a null record from here.
         return await JsonTools.Deserialise<T>(dataStream, jsonSerializerOptions, cancellationToken) ??
-               throw new Exception($"Failed to fetch time-series record from table ${Name}.");
+               throw new Exception($"Failed to fetch time-series record from table {Name}.");
     }
 
     public async Task<T> ReadLast(DateTime limit, CancellationToken stoppingToken)
@@ -201,7 +201,7 @@ public abstract class TimeSeriesTable<T>(
                     DateTimeRange.Create(DateTime.MinValue.ToUniversalTime(), earliestRetentionTime),
                     stoppingToken).ToArrayAsync()
                 : [];
-            var trimCommand = new SqliteCommand(
+            using var trimCommand = new SqliteCommand(
                 $"delete from {Name} where {TimestampColumn} < @earliest;", Connection);
             trimCommand.Parameters.AddWithValue("@earliest", earliestRetentionTime.ToStringIso8601());
             var trimmedCount = await trimCommand.ExecuteNonQueryAsync(stoppingToken);

@@ -207,7 +207,7 @@ public sealed class SignificantEventMonitor
     {
         // A new store is built on each restart and reused on every poll until an error ends the
         // attempt.
-        RegistryStore registryStore = new(Options.RegistryHive);
+        using RegistryStore registryStore = new(Options.RegistryHive);
 
         while (true)
         {

@@ -120,7 +120,7 @@ public sealed class AnalyticNotificationTable : TimeSeriesTable<AnalyticNotifica
 
             var notification = await JsonTools.Deserialise<AnalyticNotification>(stream, JsonTools.SimpleOptions, stoppingToken);
             if (notification is null)
-                throw new Exception($"Failed to read analytic-notification from table '${Name}' as JSON.");
+                throw new Exception($"Failed to read analytic-notification from table '{Name}' as JSON.");
 
             return notification;
         }
