@@ -44,9 +44,9 @@ public sealed class AgentFeatureSetProvider: IAgentFeatureSetProvider
     {
         try
         {
-            using var storeProvider = new RegistryStore(RegistryHive.LocalMachine);
+            using var store = new RegistryStore(RegistryHive.LocalMachine);
 
-            var isUIEnabled = storeProvider.Dem.IsUserInterfaceApplicationEnabled;
+            var isUIEnabled = store.Dem.IsUserInterfaceApplicationEnabled;
 
             return new AgentFeatureSet(isUIEnabled);
         }

@@ -196,7 +196,7 @@ public sealed record AgentUpdaterConfiguration
             }
         }
 
-        var featureUrl = GetEnvironmentValueOrDefault(configuration, "FeaturesUrl", registryStore);
+        var featuresUrl = GetEnvironmentValueOrDefault(configuration, "FeaturesUrl", registryStore);
 
         var agentPortalUrl = GetEnvironmentValueOrDefault(configuration, "AgentPortalUrl", registryStore);
 
@@ -247,6 +247,6 @@ public sealed record AgentUpdaterConfiguration
             throw new Exception($"The period ({period}) should be at least 1 minute longer than the appcast timeout + the installer timeout ({appCastDownloadTimeout + installerDownloadTimeout})");
         }
 
-        return new AgentUpdaterConfiguration(appcastUrl, downloadPath, period, appCastDownloadTimeout, installerDownloadTimeout, updateRetryDelay, featureUrl, agentPortalUrl);
+        return new AgentUpdaterConfiguration(appcastUrl, downloadPath, period, appCastDownloadTimeout, installerDownloadTimeout, updateRetryDelay, featuresUrl, agentPortalUrl);
     }
 }

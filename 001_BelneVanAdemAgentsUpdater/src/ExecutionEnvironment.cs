@@ -121,12 +121,12 @@ public sealed record ExecutionEnvironment
         var demDirectory = Directory.GetCurrentDirectory();
         var binDirectory = demDirectory;
 
-        var registyHiveConfiguration = configuration["RegistryHive"];
-        if (registyHiveConfiguration is null)
+        var registryHiveConfiguration = configuration["RegistryHive"];
+        if (registryHiveConfiguration is null)
         {
             throw new Exception("Cannot find RegistryHive in Updater configuration");
         }
-        var registyHive = Enum.Parse<RegistryHive>(registyHiveConfiguration);
+        var registryHive = Enum.Parse<RegistryHive>(registryHiveConfiguration);
 
         var demSubKeyPath = configuration["DemSubKeyPath"];
         if (demSubKeyPath is null)
@@ -146,7 +146,7 @@ public sealed record ExecutionEnvironment
         return new ExecutionEnvironment(
             demDirectory,
             binDirectory,
-            registyHive,
+            registryHive,
             demSubKeyPath,
             updaterEnabled,
             updaterConfiguration);
