@@ -212,13 +212,11 @@ public sealed class AgentUpdater(
             .Concat(
                 Observable.Return(0L),
                 Observable.Interval(Env.UpdaterConfig.Period, TaskPoolScheduler.Default))
-            .Do(
-                (Action<long>)(v =>
-                {
-                    if (v != 0)
-                        Logger.LogInformation("Time to check for update after waiting for {period}.", Env.UpdaterConfig.Period);
-                    }
-                ));
+            .Do(v =>
+            {
+                if (v != 0)
+                    Logger.LogInformation("Time to check for update after waiting for {period}.", Env.UpdaterConfig.Period);
+            });
         // Tasks can't be cancelled, only observables are observed to check for cancellation request, therefore a child cancellation token source has to be issued for intermediary tasks created by observables operators.
         // Each intermediary operator is fed an observable that is observed to be canceled using the token source created in second operator onwards.
         // Then, this shouldn't be possible to have more than one unsinished task - all previous should have been canceled.
@@ -307,7 +305,7 @@ public sealed class AgentUpdater(
     /// <param name="hostId">
     /// Agent host identifier.
     /// </param>
-    /// <param name="details">
+    /// <param name="featureSet">
     /// <see cref="AgentFeatureSet"/> instance.
     /// </param>
     /// <param name="launcher">
@@ -331,7 +329,7 @@ public sealed class AgentUpdater(
         ExecutionEnvironment env,
         string subtenantId,
         string hostId,
-        AgentFeatureSet details,
+        AgentFeatureSet featureSet,
         IInstallerLauncher launcher,
         CancellationToken stoppingToken,
         InstallationDetails currentInstallation = null,
@@ -368,7 +366,7 @@ public sealed class AgentUpdater(
                 logger.LogWarning("No version found in appcast to be able to proceed.");
                 return false;
             }
-            var updateInstallation = InstallationDetails.Create(item.Version, details);
+            var updateInstallation = InstallationDetails.Create(item.Version, featureSet);
             var currentVersion = currentInstallation.Version;
             var updateVersion = item.Version;
             var compareResult = InstallerLauncher.CompareVersions(currentVersion, updateVersion);
@@ -413,8 +411,8 @@ public sealed class AgentUpdater(
         var encodedHostId = WebUtility.UrlEncode(hostId);
         var encodedVersion = WebUtility.UrlEncode(version);
         var appcastName = Path.GetFileName(env.UpdaterConfig.AppcastUrl);
-        var archIsRequired = env.Architecture == "arm64" ? $"&arch={env.Architecture}" : string.Empty;
-        var url = $"{env.UpdaterConfig.AppcastUrl}?subtenant-id={subtenantId}&host-id={encodedHostId}&version={encodedVersion}{archIsRequired}";
+        var archParameter = env.Architecture == "arm64" ? $"&arch={env.Architecture}" : string.Empty;
+        var url = $"{env.UpdaterConfig.AppcastUrl}?subtenant-id={subtenantId}&host-id={encodedHostId}&version={encodedVersion}{archParameter}";
         var appcastOutputPathName = Path.Join(env.UpdaterConfig.DownloadPath, appcastName);
         try
         {

@@ -64,8 +64,7 @@ public sealed partial class InstallerLauncher : IInstallerLauncher
         {
             // technical safety check (theoretically, should not be reached as the checks are done before)
             if (!IsInstallationRequired(current, target)) {
-                var message = $"No installation is required for [{current}->{target}].";
-                throw new Exception(message);
+                throw new Exception($"No installation is required for [{current}->{target}].");
             }
 
             // Check whether a previous attempt still waits for a system reboot before launching the installation
@@ -88,12 +87,12 @@ public sealed partial class InstallerLauncher : IInstallerLauncher
                 installerPath, string.Join(",", arguments), current, target, logPath
             );
 
-            const string msiExecToolbar = "msiexec";
+            const string msiExecCommand = "msiexec";
             // The result's ReturnCode, Output and ErrorOutput drive everything below; the codes
             // are checked in a fixed order and any code without its own branch falls through to
             // the generic failure at the end.
             var launchResult = await ShellExecutor.Execute(
-                msiExecToolbar, cancellationToken, killIfCanceled: false, ReportError, arguments);
+                msiExecCommand, cancellationToken, killIfCanceled: false, ReportError, arguments);
             
             // MSI Exit Code Interpretation:
             // * 0 = Success
