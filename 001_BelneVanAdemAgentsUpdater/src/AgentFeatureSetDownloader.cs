@@ -41,7 +41,7 @@ internal static class AgentFeatureSetDownloader
 
             if (File.Exists(outputPath))
             {
-                logger.LogInformation("Deleting old feature cab file at '{}'.", outputPath);
+                logger.LogInformation("Deleting old feature cab file at '{featurePath}'.", outputPath);
                 File.Delete(outputPath);
             }
 
