@@ -35,8 +35,7 @@ public sealed class CpuUsageAnalyser : Analyser
         ILoggerFactory loggerFactory,
         UsageAnalyserConfiguration configuration)
     {
-        var zeroLogger = loggerFactory.CreateLogger<CpuUsageAnalyser>();
-        return new CpuUsageAnalyser(zeroLogger, configuration);
+        return new CpuUsageAnalyser(loggerFactory.CreateLogger<CpuUsageAnalyser>(), configuration);
     }
 
     private CpuUsageAnalyser(

@@ -91,14 +91,14 @@ public sealed class InternetConnectionAnalyser : DataStoreAnalyser
 
         // Only an exact Connected to Disconnected change counts; for example, Unavailable to
         // Disconnected or Connected to Unavailable gives false.
-        var internetDownMedtadata = previousInternetState == ConnectionStateType.Connected && measurement.InternetConnectionState == ConnectionStateType.Disconnected;
+        var internetDownMetadata = previousInternetState == ConnectionStateType.Connected && measurement.InternetConnectionState == ConnectionStateType.Disconnected;
         // Wi-Fi counts as down on any change away from Connected, for example Connected to
         // Unavailable; an internet loss that comes with a Wi-Fi loss raises no incident here.
         var wifiDownMetadata = previousWifiState == ConnectionStateType.Connected && measurement.WifiConnectionState != ConnectionStateType.Connected;
 
-        Logger.LogDebug("{name} evaluating Internet connection: current={current}, previous={previous}, internetDisconnected={internetDisconnected}, wifiDisconnected={wifiDisconnected}", Name, measurement.InternetConnectionState, previousInternetState, internetDownMedtadata, wifiDownMetadata);
+        Logger.LogDebug("{name} evaluating Internet connection: current={current}, previous={previous}, internetDisconnected={internetDisconnected}, wifiDisconnected={wifiDisconnected}", Name, measurement.InternetConnectionState, previousInternetState, internetDownMetadata, wifiDownMetadata);
 
-        if (internetDownMedtadata && !wifiDownMetadata)
+        if (internetDownMetadata && !wifiDownMetadata)
         {
             var tunnelStatus = regStore.GlobalProtect.TunnelStatus;
 

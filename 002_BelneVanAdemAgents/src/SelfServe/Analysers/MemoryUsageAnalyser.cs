@@ -84,9 +84,9 @@ namespace BelneVan.Adem.Agents.SelfServe.Analysers
         /// <summary>
         /// The comparison is strict: with threshold 90, a load of 90 is Normal and 91 is High.
         /// </summary>
-        private UsageLevelType DetermineUsageLevel(int cpuLoad)
+        private UsageLevelType DetermineUsageLevel(int memoryLoad)
         {
-            if (cpuLoad > configuration.HighUsageThreshold)
+            if (memoryLoad > configuration.HighUsageThreshold)
                 return UsageLevelType.High;
 
             return UsageLevelType.Normal;

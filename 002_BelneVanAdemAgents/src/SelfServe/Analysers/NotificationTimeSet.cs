@@ -54,7 +54,7 @@ public sealed class NotificationTimeSet
     /// checked, so with none given it returns true. The first type found within the interval
     /// invokes the callback once and returns false.
     /// </summary>
-    public bool CanRaiseNotification(TimeSpan notificationInterval, AnalyticNotificationType notificationType, DateTime timestamp, Action<SuppressionReport> supressionAction, params AnalyticNotificationType[] relatedNotificationTypes)
+    public bool CanRaiseNotification(TimeSpan notificationInterval, AnalyticNotificationType notificationType, DateTime timestamp, Action<SuppressionReport> suppressionAction, params AnalyticNotificationType[] relatedNotificationTypes)
     {
         DateTimeArgumentException.ThrowIfNotKindUtc(timestamp, nameof(timestamp));
 
@@ -81,7 +81,7 @@ public sealed class NotificationTimeSet
                     RaiseAfter = lastUpdateTime + notificationInterval
                 };
 
-                supressionAction(suppressionReport);
+                suppressionAction(suppressionReport);
                 return false;
             }
         }

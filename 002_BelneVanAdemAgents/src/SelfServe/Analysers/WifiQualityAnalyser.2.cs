@@ -139,8 +139,7 @@ public sealed class WifiQualityAnalyser : DataStoreAnalyser
     private AnalyticMeasurementSnapshot? GetReferenceMeasurement(DateTime date)
     {
         var start = date - this.configuration.SsidChangeWindow;
-        var endTime = date;
-        var oldMeasurements = this.ReadMeasurements(start, endTime);
+        var oldMeasurements = this.ReadMeasurements(start, date);
         // Both a null result and an empty sequence lead to null, so the caller treats both as
         // having no reference.
         if (oldMeasurements == null)
