@@ -1,5 +1,15 @@
+/*
+ * Empty request record, built through the attributed parameterless constructor during
+ * deserialization.
+ */
+using System.Text.Json.Serialization;
+
 namespace BelneVan.Adem.Agents.SelfServe.Models;
 
-public record OutstandingExemptionsRequest
+public sealed record OutstandingExemptionsRequest
 {
+    [JsonConstructor]
+    public OutstandingExemptionsRequest()
+    {
+    }
 }

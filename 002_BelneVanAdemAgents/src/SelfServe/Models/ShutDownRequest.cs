@@ -1,5 +1,8 @@
+/*
+ * An empty record that asks for shutdown and carries no data.
+ */
+using System.Text.Json.Serialization;
+
 namespace BelneVan.Adem.Agents.SelfServe.Models;
 
-public record ShutDownRequest
-{
-}
+public sealed record ShutDownRequest;

@@ -1,16 +1,22 @@
-namespace BelneVan.Adem.Agents.SelfServe.Models
-{
-    public record UsageMeasurement
-    {
-        public UsageMeasurement(UsageLevelType level, int usage, int threshold)
-        {
-            Level = level;
-            Usage = usage;
-            Threshold = threshold;
-        }
+/*
+ * Holds a usage reading with its level and the threshold it was judged against, all set once
+ * through the JSON constructor.
+ */
+using System.Text.Json.Serialization;
 
-        public UsageLevelType Level { get; }
-        public int Usage { get; }
-        public int Threshold { get; }
+namespace BelneVan.Adem.Agents.SelfServe.Models;
+
+public sealed record UsageMeasurement
+{
+    public UsageLevelType Level { get; }
+    public int Usage { get; }
+    public int Threshold { get; }
+
+    [JsonConstructor]
+    public UsageMeasurement(UsageLevelType level, int usage, int threshold)
+    {
+        Level = level;
+        Usage = usage;
+        Threshold = threshold;
     }
 }

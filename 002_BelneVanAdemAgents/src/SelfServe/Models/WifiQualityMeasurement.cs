@@ -1,18 +1,33 @@
-using System.Collections.Generic;
-using System.Linq;
+/*
+ * Holds a Wi-Fi quality reading for one SSID, with its level, the threshold it was judged against
+ * and a window for SSID changes given as a TimeSpan. All values are set once through the JSON
+ * constructor.
+ */
+using System;
+using System.Text.Json.Serialization;
 
-namespace BelneVan.Adem.Agents.SelfServe.Models
+namespace BelneVan.Adem.Agents.SelfServe.Models;
+
+public sealed record WifiQualityMeasurement
 {
-    using Quality = KeyValuePair<string, IList<Measurement>>;
+    public string Ssid { get; }
+    public QualityLevelType Level { get; }
+    public int Quality { get; }
+    public int Threshold { get; }
+    public TimeSpan SsidChangeWindow { get; }
 
-    public record Measurement(string key, object value);
-
-    public record MeasurementContainer(string key, Measurement[] value);
-
-    public record WifiQualityMeasurement(string key, MeasurementContainer[] value)
+    [JsonConstructor]
+    public WifiQualityMeasurement(
+        string ssid,
+        QualityLevelType level,
+        int quality,
+        int threshold,
+        TimeSpan ssidChangeWindow)
     {
-        public WifiQualityMeasurement(string key, Quality[] collection) : this(key, (from v in collection select new MeasurementContainer(v.Key, v.Value.ToArray())).ToArray())
-        {
-        }
+        Ssid = ssid;
+        Level = level;
+        Quality = quality;
+        Threshold = threshold;
+        SsidChangeWindow = ssidChangeWindow;
     }
 }

@@ -1,8 +1,0 @@
-/*
- * An empty record that asks for shutdown and carries no data.
- */
-using System.Text.Json.Serialization;
-
-namespace BelneVan.Adem.Agents.SelfServe.Models;
-
-public sealed record ShutDownRequest;
