@@ -130,8 +130,7 @@ public class CertificateProvider
 
         logger.LogInformation("Loaded CDL cert anchors via shared read ({bytes} bytes, {count} cert(s)) from {path}.", bytes.Length, anchors.Count, filePath);
 
-        var certCollection = new X509Certificate2Collection(anchors);
-        return certCollection;
+        return new X509Certificate2Collection(anchors);
     }
 
     /// <summary>

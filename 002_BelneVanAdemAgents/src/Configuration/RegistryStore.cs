@@ -257,14 +257,14 @@ public sealed class RegistryStore : IDisposable, ISelfServeProperties
         protected DateTime? ReadDateTime(string valueName)
         {
             using RegistryKey? subkey = RootKey.OpenSubKey(Path);
-            var Value = subkey?.GetNullableString(valueName);
-            if (String.IsNullOrEmpty(Value))
+            var value = subkey?.GetNullableString(valueName);
+            if (String.IsNullOrEmpty(value))
                 return null;
 
-            if (!DateTimeEx.TryParseAsPortalFormat(Value, out var Timestamp))
+            if (!DateTimeEx.TryParseAsPortalFormat(value, out var timestamp))
                 return null;
 
-            return Timestamp;
+            return timestamp;
         }
 
         /// <summary>
@@ -280,11 +280,11 @@ public sealed class RegistryStore : IDisposable, ISelfServeProperties
             if (String.IsNullOrEmpty(value))
                 return null;
 
-            if (int.TryParse(value, out var FromSeconds))
-                return TimeSpan.FromSeconds(FromSeconds);
+            if (int.TryParse(value, out var seconds))
+                return TimeSpan.FromSeconds(seconds);
 
-            if (TimeSpan.TryParse(value, out var FromString))
-                return FromString;
+            if (TimeSpan.TryParse(value, out var timeSpan))
+                return timeSpan;
 
             return null;
         }

@@ -451,7 +451,7 @@ public record DataSecurityIncidentNotification
                 // through ToLocalConfidenceLevel while its left, detection and right text are
                 // kept.
                 return incident.InlineDlp.Snippets
-                    .Where(static snippet => snippet != null!)
+                    .Where(static snippet => snippet != null)
                     .Select(static snippet => new DataSecuritySnippet(ToLocalConfidenceLevel(snippet.Confidence), snippet.Left, snippet.Detection, snippet.Right))
                     .ToArray();
             }
@@ -459,7 +459,7 @@ public record DataSecurityIncidentNotification
             if (incident.Product == Dem.Protobuf.DataSecurity.Product.EndpointDlp)
             {
                 return incident.EndpointDlp.Snippets
-                    .Where(static snippet => snippet != null!)
+                    .Where(static snippet => snippet != null)
                     .Select(static snippet => new DataSecuritySnippet(ToLocalConfidenceLevel(snippet.Confidence), snippet.Left, snippet.Detection, snippet.Right))
                     .ToArray();
             }
