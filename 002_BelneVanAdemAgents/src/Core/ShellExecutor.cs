@@ -24,9 +24,7 @@ public static class ShellExecutor
     /// <returns>Shell result structure</returns>
     public static Result StartAndForget(string command, params string[] arguments)
     {
-        ProcessStartInfo info;
-
-        info = new ProcessStartInfo
+        var info = new ProcessStartInfo
         {
             FileName               = command,
             // Not redirected: nothing reads the program's output once this returns.
@@ -43,11 +41,9 @@ public static class ShellExecutor
             info.ArgumentList.Add(argument);
         }
 
-        ProcessRunningInfo? running;
-
         // Stays null until Start succeeds, so a ShellException from a failed start carries no
         // process id.
-        running = null;
+        ProcessRunningInfo? running = null;
 
         try
         {
@@ -76,11 +72,11 @@ public static class ShellExecutor
     /// <param name="cancellationToken">cancellation token</param>
     /// <param name="arguments">command options</param>
     /// <returns>Shell result structure</returns>
-    public static async Task<Result> Execute(string command, CancellationToken cancellationToken, bool KillIfCanceled, params string[] arguments)
+    public static async Task<Result> Execute(string command, CancellationToken cancellationToken, bool killIfCanceled, params string[] arguments)
     {
         return await Execute
         (
-            command, cancellationToken, KillIfCanceled,         // straight through
+            command, cancellationToken, killIfCanceled,         // straight through
             ActionEx.Nop<Exception>,                            // don't care about process-tree killing failure
             arguments
         );
@@ -96,9 +92,7 @@ public static class ShellExecutor
     /// <returns>Shell result structure</returns>
     public static async Task<Result> Execute(string command, CancellationToken cancellationToken, bool killIfCanceled, Action<Exception> warningHandler, params string[] arguments)
     {
-        ProcessStartInfo info;
-
-        info = new ProcessStartInfo
+        var info = new ProcessStartInfo
         {
             FileName               = command,
             RedirectStandardOutput = true,
@@ -112,9 +106,7 @@ public static class ShellExecutor
             info.ArgumentList.Add(argument);
         }
 
-        ProcessRunningInfo? running;
-
-        running = null;
+        ProcessRunningInfo? running = null;
 
         try
         {
@@ -133,14 +125,11 @@ public static class ShellExecutor
 
                 await process.WaitForExitAsync(cancellationToken);
 
-                var startInfo  = info;           // just in case (what can happen to Process?), we copy the ProcessStartInfo
-                var runningInfo = running;       // and ProcessRunningInfo
-
                 var returnCode  = process.ExitCode;
                 var output      = await outputTask;
                 var errorOutput = await errorOutputTask;
 
-                return new Result(startInfo, runningInfo, returnCode, output, errorOutput);
+                return new Result(info, running, returnCode, output, errorOutput);
             }
             catch (Exception) when (killIfCanceled)
             {
