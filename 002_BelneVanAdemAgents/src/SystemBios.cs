@@ -27,8 +27,7 @@ public class SystemBios
             .Replace("\n", "")
             .Split("\r")
             .Select(line => line.Trim())
-            .Where(line => !string.IsNullOrEmpty(line))
-            .Select(line => line);
+            .Where(line => !string.IsNullOrEmpty(line));
 
         if (lines.Any())
         {

@@ -77,7 +77,7 @@ public class UserInterfaceStateManager
         // Returns true only when a UI feature is on and the agent reports at least
         // MinimumPrismaAccessAgentVersion; for example, coaching on, self-serve off and a
         // supported version give true. It is reached only after the installed check below.
-        async Task<bool> Evalulate(PrismaAccessAgentClient client)
+        async Task<bool> Evaluate(PrismaAccessAgentClient client)
         {
             if (!events.UiRequired)
             {
@@ -147,7 +147,7 @@ public class UserInterfaceStateManager
             // the catch and reports the integration as off.
             await client.Connect();
 
-            if (await Evalulate(client))
+            if (await Evaluate(client))
             {
                 if (Active)
                 {

@@ -50,8 +50,7 @@ public static class FileDownloader
             // Either the timeout or the caller's token, whichever comes first, cancels the helper
             // run.
             using var timeoutSource = new CancellationTokenSource(timeout);
-            var timeoutToken = timeoutSource.Token;
-            using var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(timeoutToken, cancellationToken);
+            using var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(timeoutSource.Token, cancellationToken);
             var result = await ShellExecutor.Execute(eproxyPath, linkedTokenSource.Token, true, "--tool", sourceUrl);
             if (!result.Succeeded)
             {

@@ -118,7 +118,7 @@ public static class IObservableExtensions
         // The wait is the delay times the attempt number squared: with 1 s, 1 s before the first
         // retry, 4 s before the second and 9 s before the third. This method takes retryCount
         // before retryOnError, the reverse of RetryWithDelay.
-        TimeSpan ExponentialBackoff(int incresingAttempt) => delay * Math.Pow(incresingAttempt, 2);
+        TimeSpan ExponentialBackoff(int increasingAttempt) => delay * Math.Pow(increasingAttempt, 2);
         return source.RetryWithBackoffStrategy(ExponentialBackoff, retryOnError, retryCount, scheduler);
     }
 

@@ -145,13 +145,11 @@ public abstract class TimeSeriesTable<T>(
     {
         // This goes through the public Read, so it trims first and then returns every retained
         // row, oldest first.
-        var all = await Read(
+        return await Read(
             DateTimeRange.Create(
                 DateTime.SpecifyKind(DateTime.MinValue, DateTimeKind.Utc),
                 DateTime.SpecifyKind(DateTime.MaxValue, DateTimeKind.Utc)),
             stoppingToken).ToArrayAsync();
-
-        return all;
     }
 
     protected async IAsyncEnumerable<T> Read(
